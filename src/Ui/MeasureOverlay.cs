@@ -113,7 +113,7 @@ public sealed class MeasureOverlay : ScreenOverlay
         // result is moved back to global coordinates below. With bounds at (-1920, 0) and the aim
         // at (-1900, 40), Gauge sees (20, 40).
         var g = Gauge.FindGaps(Frame.Image, Aim.X - b.X, Aim.Y - b.Y, Tolerance);
-        g.X = g.X + b.X; g.Y = g.Y + b.Y;
+        g = g with { X = g.X + b.X, Y = g.Y + b.Y };
         return g;
     }
 

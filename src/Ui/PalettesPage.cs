@@ -260,7 +260,7 @@ public sealed class PalettesPage : PageBase
             // The new palette joins the project of the selected palette, or no project when none
             // is selected.
             var doc = new PaletteDoc(Path.GetFileNameWithoutExtension(file), App.Data.PaletteById(_selected)?.Project ?? "",
-                colours.Select(c => new PaletteColour(c)).ToList());
+                colours.Select(c => new PaletteColour(c, "", "")).ToList());
             _selected = App.Data.AddPalette(doc);
             Render();
             Say($"Made a palette of the {colours.Count} main colours of {Path.GetFileName(file)}, most common first.");

@@ -98,7 +98,7 @@ public sealed class RulerPage : PageBase
             var hdr = adv.TryGetValue(m.Device, out var a) ? (a.InUse ? "On" : a.Supported ? "Off" : "Not available") : "–";
             // FirstOrDefault yields a default entry when no profile matches, so Profile is then
             // null and shows as a dash.
-            var profile = state.Profiles.FirstOrDefault(p => p.Device == m.Device).Profile;
+            var profile = state.Profiles.FirstOrDefault(p => p.Monitor == m.Device).Profile;
             return new[]
             {
                 m.Device.Replace(@"\\.\", "") + (m.Primary ? " (main)" : ""),

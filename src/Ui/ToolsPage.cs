@@ -56,7 +56,7 @@ public sealed class ToolsPage : PageBase
             Titled("Contrast checker", Stack(12,
                 Line2(Stack(4, Field("Text colour", _text), useCurrent), Stack(4, Field("Background colour", _back), useCurrent2), swap),
                 _contrastNote,
-                Row(18, (1, 2),
+                Row(18, new double[] { 1, 2 },
                     Stack(6, T("Contrast ratio", 12, Dim), _ratio, _badges),
                     _sample),
                 _suggest,
