@@ -14,8 +14,11 @@ public static class ColourTools
         (Enumerable.Range(1, count).Select(i => Mix(c, 255, i / (count + 1.0))).ToList(),
          Enumerable.Range(1, count).Select(i => Mix(c, 0, i / (count + 1.0))).ToList());
 
-    private static Rgb Mix(Rgb c, byte to, double t) =>
-        new((byte)Math.Round(c.R + (to - c.R) * t), (byte)Math.Round(c.G + (to - c.G) * t), (byte)Math.Round(c.B + (to - c.B) * t), c.A);
+    private static Rgb Mix(Rgb c, byte to, double t)
+    {
+        byte Step(byte v) => (byte)Math.Round(v + (to - v) * t, MidpointRounding.AwayFromZero);
+        return new(Step(c.R), Step(c.G), Step(c.B), c.A);
+    }
 
     public static Rgb Complementary(Rgb c) => Turn(c, 180);
 

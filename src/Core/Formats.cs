@@ -27,11 +27,11 @@ public static class Formats
     [
         new("hex", "HEX", "Web pages, design tools and most code", c => c.Hex()),
         new("rgb", "RGB", "CSS and most code, 0 to 255", c => $"rgb({c.R}, {c.G}, {c.B})"),
-        new("hsl", "HSL", "CSS: hue, saturation, lightness", c => string.Format("hsl({0}, {1}%, {2}%)", Hsl(c))),
+        new("hsl", "HSL", "CSS: hue, saturation, lightness", c => string.Format(Inv, "hsl({0}, {1}%, {2}%)", Hsl(c))),
         new("hsv", "HSV", "Hue, saturation, value, as many picker dialogs show it",
-            c => string.Format("hsv({0}, {1}%, {2}%)", Hsv(c))),
+            c => string.Format(Inv, "hsv({0}, {1}%, {2}%)", Hsv(c))),
         new("cmyk", "CMYK", "Print inks in percent, worked out without a colour profile",
-            c => string.Format("cmyk({0}%, {1}%, {2}%, {3}%)", Cmyk(c))),
+            c => string.Format(Inv, "cmyk({0}%, {1}%, {2}%, {3}%)", Cmyk(c))),
     ];
 
     /// <summary>

@@ -1,6 +1,5 @@
 using Mint.Client;
 using Swatch.Core;
-using Xunit;
 
 namespace Swatch.Tests;
 

@@ -1,6 +1,5 @@
 using System.Globalization;
 using Swatch.Core;
-using Xunit;
 
 namespace Swatch.Tests;
 
