@@ -31,22 +31,7 @@ public static class Licensing
     /// The status, checked against the clock on every read, so a trial locks on time without a
     /// refresh. The read that finds it changed raises Changed, once.
     /// </summary>
-    public static LicenceStatus Status
-    {
-        get
-        {
-            LicenceStatus current;
-            bool changed;
-            lock (Gate)
-            {
-                current = AtNow(_status, DateTimeOffset.UtcNow);
-                changed = current != _status;
-                _status = current;
-            }
-            if (changed) Changed?.Invoke();
-            return current;
-        }
-    }
+    public static LicenceStatus Status => Update(null);
 
     /// <summary>Licensed, or a trial still running.</summary>
     public static bool Full => Status.State is LicenceState.Licensed or LicenceState.Trial;
@@ -55,18 +40,25 @@ public static class Licensing
     public static void Reload() => Set(Client.Read());
 
     /// <summary>Takes a status from the client, raising Changed when it differs.</summary>
-    public static void Set(LicenceStatus status)
+    public static void Set(LicenceStatus status) => Update(status);
+
+    /// <summary>
+    /// Takes the status given, or keeps the one held, checked against the clock, so a status that
+    /// has already run out is taken as ended at once; Changed is raised, outside the lock, when
+    /// that differs from what was held.
+    /// </summary>
+    private static LicenceStatus Update(LicenceStatus? given)
     {
-        // Checked against the clock first, so a status that has already run out is taken as
-        // ended at once rather than changing again on the next read.
-        status = AtNow(status, DateTimeOffset.UtcNow);
+        LicenceStatus current;
         bool changed;
         lock (Gate)
         {
-            changed = status != _status;
-            _status = status;
+            current = AtNow(given ?? _status, DateTimeOffset.UtcNow);
+            changed = current != _status;
+            _status = current;
         }
         if (changed) Changed?.Invoke();
+        return current;
     }
 
     /// <summary>A few words for the log and the About table.</summary>

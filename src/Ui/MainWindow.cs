@@ -10,7 +10,9 @@ namespace Swatch.Ui;
 /// <summary>The window that holds the pages, their titles listed down its side.</summary>
 public sealed class MainWindow : Window
 {
-    private readonly List<PageBase> _pages = [new PickerPage(), new PalettesPage(), new ToolsPage(), new RulerPage(), new SettingsPage(), new LicencePage()];
+    private readonly PickerPage _picker = new();
+    private readonly LicencePage _licence = new();
+    private readonly List<PageBase> _pages;
     private readonly Dictionary<PageBase, Border> _tabs = new();
     private readonly ScrollViewer _body = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new(24, 20, 24, 24) };
     private readonly TextBlock _note = Kit.T("", 12, Kit.Good, wrap: true);
@@ -21,6 +23,7 @@ public sealed class MainWindow : Window
 
     public MainWindow()
     {
+        _pages = [_picker, new PalettesPage(), new ToolsPage(), new RulerPage(), new SettingsPage(), _licence];
         Title = "Swatch";
         Width = 1120; Height = 780; MinWidth = 760; MinHeight = 480;
         Background = Kit.Bg;
@@ -53,8 +56,8 @@ public sealed class MainWindow : Window
             if (_current is PalettesPage palettes) foreach (var file in files) palettes.Dropped(file);
             else if (files.FirstOrDefault(Kit.IsPicture) is { } picture) OpenImage(picture);
         };
-        // A page comes back up to date, since changes made while the window was hidden only
-        // marked it stale.
+        // A page is brought up to date when it can be seen, since changes made while the window
+        // was hidden only marked it stale.
         IsVisibleChanged += (_, _) => { if (IsVisible) _current?.Shown(); };
         // The app lives on in the tray; only Quit closes the window.
         Closing += (_, e) =>
@@ -76,18 +79,17 @@ public sealed class MainWindow : Window
     /// <summary>Opens a picture on the Picker page, to pick from it.</summary>
     public void OpenImage(string file)
     {
-        var picker = _pages.OfType<PickerPage>().First();
-        Show(picker);
-        if (_current == picker) picker.LoadImage(file);
+        Show(_picker);
+        if (_current == _picker) _picker.LoadImage(file);
     }
 
     /// <summary>While locked only the Licence page can be reached, and it is shown.</summary>
     public void ApplyLicence()
     {
         foreach (var (page, tab) in _tabs)
-            tab.Visibility = App.Allowed || page is LicencePage ? Visibility.Visible : Visibility.Collapsed;
-        if (!App.Allowed) Show(_pages.OfType<LicencePage>().First());
-        else if (_current == null) Show(_pages[0]);
+            tab.Visibility = App.Allowed || page == _licence ? Visibility.Visible : Visibility.Collapsed;
+        if (!App.Allowed) Show(_licence);
+        else if (_current == null) Show(_picker);
     }
 
     /// <summary>Every palette in one JSON file, which works while locked too.</summary>
@@ -104,7 +106,7 @@ public sealed class MainWindow : Window
     private void Show(PageBase page)
     {
         // A locked copy keeps to the Licence page, whatever asked for another.
-        if (!App.Allowed && page is not LicencePage) page = _pages.OfType<LicencePage>().First();
+        if (!App.Allowed) page = _licence;
         _current = page;
         _body.Content = page;
         _body.ScrollToTop();
@@ -114,6 +116,6 @@ public sealed class MainWindow : Window
             if (other == page) tab.SetResourceReference(Border.BackgroundProperty, "Selected");
             else tab.Background = Brushes.Transparent;
         }
-        page.Shown();
+        if (IsVisible) page.Shown();
     }
 }
