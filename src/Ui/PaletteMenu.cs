@@ -19,7 +19,7 @@ public static class PaletteMenu
 		{
 			// Underscores are doubled because a single underscore in a menu header marks an access
 			// key and would be hidden.
-			var name = (palette.Project is "" ? "" : palette.Project + " / ") + palette.Name.Replace("_", "__");
+			var name = ((palette.Project is "" ? "" : palette.Project + " / ") + palette.Name).Replace("_", "__");
 			var item = new MenuItem { Header = name };
 			item.Click += (_, _) => Add(palette.Id, colour, done);
 			menu.Items.Add(item);
