@@ -315,19 +315,19 @@ public static class Exchange
 
         // Colours that appear before any header go into a palette created on demand and named
         // fallbackName.
-        PaletteDoc current() => doc ?? (doc = NewDoc(fallbackName));
+        PaletteDoc Current() => doc ?? (doc = NewDoc(fallbackName));
         PaletteDoc NewDoc(string name, string project = "")
         {
             PaletteDoc d = new(name, project, []);
             docs.Add(d);
             return d;
         }
-        void Push(PaletteColour colour) => current().Colours.Add(colour);
+        void Push(PaletteColour colour) => Current().Colours.Add(colour);
         // PaletteDoc is replaced through 'with', so the new instance is swapped into the list in
         // place. Otherwise header edits would be lost from docs.
         void SetHeader(string? name, string? project)
         {
-            PaletteDoc d = current();
+            PaletteDoc d = Current();
             PaletteDoc renamed = d with { Name = name ?? d.Name, Project = project ?? d.Project };
             docs[docs.IndexOf(d)] = renamed;
             doc = renamed;
@@ -482,8 +482,8 @@ public static class Exchange
     /// </summary>
     public static void WritePng(PaletteDoc doc, string file)
     {
-        FormattedText Text(string x, double size, Typeface y, Brush ch, double max) =>
-            new(x, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, y, size, ch, 1.0)
+        FormattedText Text(string s, double size, Typeface face, Brush brush, double max) =>
+            new(s, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, face, size, brush, 1.0)
             {
                 MaxTextWidth = max,
                 MaxLineCount = 1,
@@ -516,11 +516,11 @@ public static class Exchange
             d.DrawRectangle(Brushes.White, null, new Rect(0, 0, width, height));
             // Title and subtitle are limited to width − 2·pad and cut with an ellipsis to one
             // line.
-            d.DrawText(Text(doc.Name == "" ? "Palette" : doc.Name, 26, bold, ink, width - 56),
+            d.DrawText(Text(doc.Name == "" ? "Palette" : doc.Name, 26, bold, ink, width - 2 * pad),
                 new Point(pad, 24));
             string subtitle = (doc.Project != "" ? doc.Project + "  ·  " : "")
                 + $"{doc.Colours.Count} colour{(doc.Colours.Count == 1 ? "" : "s")}";
-            d.DrawText(Text(subtitle, 13, text, muted, width - 56),
+            d.DrawText(Text(subtitle, 13, text, muted, width - 2 * pad),
                 new Point(pad, 62));
 
             for (int i = 0; i < doc.Colours.Count; i++)

@@ -157,9 +157,9 @@ public sealed class Hotkeys : IDisposable
         if ((mods & Native.Alt) != 0) parts.Add("Alt");
         if ((mods & Native.Shift) != 0) parts.Add("Shift");
         var k = KeyInterop.KeyFromVirtualKey(key);
-        // Key.D0 to Key.D9 follow one another in WPF's Key enum, starting at 34, so this gives "0"
-        // to "9" rather than "D0" to "D9".
-        parts.Add(k is >= Key.D0 and <= Key.D9 ? ((int)k - 34).ToString() : k.ToString());
+        // Key.D0 to Key.D9 follow one another in WPF's Key enum, so this gives "0" to "9" rather
+        // than "D0" to "D9".
+        parts.Add(k is >= Key.D0 and <= Key.D9 ? (k - Key.D0).ToString() : k.ToString());
         return string.Join("+", parts);
     }
 

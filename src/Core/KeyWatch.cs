@@ -206,9 +206,9 @@ internal sealed class KeyWatch : IDisposable
                     if (wanted.Length > 0 && k.vkCode is not (VK_SHIFT or VK_CONTROL or VK_MENU or VK_LWIN or VK_RWIN or 160 or 161 or 162 or 163 or 164 or 165)
                         && ModsNow() is var mods)
                     {
-                        foreach (var (mods_w, key, action) in wanted)
+                        foreach (var (wantedMods, key, action) in wanted)
                         {
-                            if (k.vkCode == key && mods == mods_w)
+                            if (k.vkCode == key && mods == wantedMods)
                             {
                                 _held = key;
                                 // A masking keystroke, so that Windows does not open the Start

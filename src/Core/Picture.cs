@@ -241,7 +241,7 @@ public sealed record DisplayState(bool? NightLight, bool Hdr, List<string> HdrDi
         }
         catch { }
 
-        var avt = AdvancedColour();
+        var advanced = AdvancedColour();
         var profiles = new List<(string, string)>();
         var changed = false;
         foreach (var m in Screens.All())
@@ -294,8 +294,8 @@ public sealed record DisplayState(bool? NightLight, bool Hdr, List<string> HdrDi
 
         return new DisplayState(
             night,
-            avt.Values.Any(v => v.Item2),
-            avt.Where(v => v.Value.Item2).Select(v => v.Key).ToList(),
+            advanced.Values.Any(v => v.InUse),
+            advanced.Where(v => v.Value.InUse).Select(v => v.Key).ToList(),
             profiles,
             changed);
     }
