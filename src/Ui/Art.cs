@@ -58,7 +58,7 @@ public static class Art
     public static int Span(int cell) => (Math.Max(7, 170 / Math.Max(2, cell)) | 1);
 
     public static Rect Loupe(DrawingContext dc, Frame frame, Pt aim, int cellAt100, int sample,
-        IReadOnlyList<(string, Brush, bool)> lines, IReadOnlyList<string> warnings, Rgb? chip = null)
+        IReadOnlyList<(string Text, Brush Ink, bool Bold)> lines, IReadOnlyList<string> warnings, Rgb? chip = null)
     {
         Display display = frame.MonitorAt(aim.X, aim.Y);
         double s = display.Scale;
@@ -98,35 +98,35 @@ public static class Art
         double cell = Math.Max(2, Math.Round(cellAt100 * s));
         double gridside = cell * size;
         double pad = 7 * s;
-        double rowGap = 22 * s;
+        double aimGap = 22 * s;
 
-        var head = lines.Select(l => Text(l.Item1, (l.Item3 ? 14.0 : 11.5) * s, l.Item2, l.Item3)).ToList();
+        var lower = lines.Select(l => Text(l.Text, (l.Bold ? 14.0 : 11.5) * s, l.Ink, l.Bold)).ToList();
         var warn = warnings.Select(w => Text("⚠ " + w, 11 * s, Warn)).ToList();
-        foreach (FormattedText t in head.Concat(warn))
+        foreach (FormattedText t in lower.Concat(warn))
         {
             t.MaxTextWidth = Math.Max(gridside, 190 * s);
             t.Trimming = TextTrimming.CharacterEllipsis;
             t.MaxLineCount = 2;
         }
         // DefaultIfEmpty keeps Max from throwing when there are neither lines nor warnings.
-        double contentW = Math.Max(gridside, Math.Max(head.Concat(warn).DefaultIfEmpty().Max(t => t?.Width ?? 0), 0));
-        double headH = warn.Sum(t => t.Height + 2 * s) + (warn.Count > 0 ? pad : 0);
-        double swatchH = head.Sum(t => t.Height + 2 * s) + (head.Count > 0 ? pad : 0);
+        double contentW = Math.Max(gridside, Math.Max(lower.Concat(warn).DefaultIfEmpty().Max(t => t?.Width ?? 0), 0));
+        double warnH = warn.Sum(t => t.Height + 2 * s) + (warn.Count > 0 ? pad : 0);
+        double lowerH = lower.Sum(t => t.Height + 2 * s) + (lower.Count > 0 ? pad : 0);
         double panelW = contentW + pad * 2;
-        double panelH = pad + headH + gridside + swatchH + pad;
+        double panelH = pad + warnH + gridside + lowerH + pad;
 
         // Place beside the aim, flipped and clamped to stay inside the monitor the aim is on.
         PixelRect mb = display.Bounds;
-        double dx = cx + rowGap, dy = cy + rowGap;
+        double dx = cx + aimGap, dy = cy + aimGap;
         // The flip is tested against the aim's monitor, so near its right or bottom edge the panel
         // moves to the other side of the aim.
-        if (aim.X + rowGap + panelW > mb.Right)
+        if (aim.X + aimGap + panelW > mb.Right)
         {
-            dx = cx - rowGap - panelW;
+            dx = cx - aimGap - panelW;
         }
-        if (aim.Y + rowGap + panelH > mb.Bottom)
+        if (aim.Y + aimGap + panelH > mb.Bottom)
         {
-            dy = cy - rowGap - panelH;
+            dy = cy - aimGap - panelH;
         }
         // After flipping the panel could cross the monitor's left or top edge, so it is pushed
         // back inside; only those edges are clamped.
@@ -146,7 +146,7 @@ public static class Art
             dc.DrawText(t, new Point(x, y));
             y += t.Height + 2 * s;
         }
-        y = dy + pad + headH;
+        y = dy + pad + warnH;
         double left = x + Math.Round((contentW - gridside) / 2);
         double top = y;
 
@@ -185,14 +185,14 @@ public static class Art
         dc.DrawRectangle(null, new Pen(White, stroke), Rect.Inflate(sampleRect, stroke / 2, stroke / 2));
 
         y = top + gridside + pad;
-        for (int i = 0; i < head.Count; i++)
+        for (int i = 0; i < lower.Count; i++)
         {
-            FormattedText t = head[i];
+            FormattedText t = lower[i];
             double tx = x;
             if (i == 0 && chip is Rgb c)
             {
                 // Swatch of the chip colour on the first lower line.
-                double sw = head[0].Height;
+                double sw = lower[0].Height;
                 // The swatch is as tall as the first line, and the half-pixel inset keeps its
                 // 1-pixel border on whole pixels.
                 dc.DrawRectangle(Kit.B(c.ToColor()), new Pen(White, 1), new Rect(tx + 0.5, y + 0.5, sw - 1, sw - 1));

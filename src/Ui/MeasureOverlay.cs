@@ -7,7 +7,6 @@ using Swatch.Core;
 
 namespace Swatch.Ui;
 
-/// =====================================================================
 /// <summary>The pixel ruler: point-to-point distance, a drawn box, the gap around
 /// the aim, an angle, and guide lines. Everything reads off the captured frame, so
 /// what you measure is what you see.
@@ -17,12 +16,11 @@ namespace Swatch.Ui;
 /// the box or the aim, Ctrl+arrows by 10 px, and Shift+arrows resize the box.
 /// [ and ] change how fussy the gap tool is, with Shift by 10. U switches between
 /// real and scaled pixels, and S saves what is on screen as a PNG.</summary>
-/// --------- ========================================================== -----------
 public sealed class MeasureOverlay : ScreenOverlay
 {
     public enum Tool { Distance, Box, Gaps, Angle, Guides }
 
-    static readonly (Tool, Key, string)[] Tools =
+    static readonly (Tool Tool, Key Key, string Label)[] Tools =
         [(Tool.Distance, Key.D, "Distance"), (Tool.Box, Key.B, "Box"),
          (Tool.Gaps, Key.G, "Smart gaps"), (Tool.Angle, Key.A, "Angle"),
          (Tool.Guides, Key.L, "Guides")];
@@ -138,7 +136,7 @@ public sealed class MeasureOverlay : ScreenOverlay
                     return;
                 }
         _flash = "";
-        bool chord = (mods & ModifierKeys.Shift) != 0;
+        bool shift = (mods & ModifierKeys.Shift) != 0;
 
         switch (Current)
         {
@@ -148,7 +146,7 @@ public sealed class MeasureOverlay : ScreenOverlay
                 if (_points.Count == 0) _points.Add(Aim);
                 else
                 {
-                    Items.Add(new DistanceItem(_points[0], chord ? Gauge.Lock(_points[0], Aim) : Aim));
+                    Items.Add(new DistanceItem(_points[0], shift ? Gauge.Lock(_points[0], Aim) : Aim));
                     _points.Clear();
                 }
                 break;
@@ -383,10 +381,10 @@ public sealed class MeasureOverlay : ScreenOverlay
         double scale = frame.MonitorAt(Aim.X, Aim.Y).Scale;
         double edge = Math.Max(1, Math.Round(scale));
         var disp = frame.MonitorAt(Aim.X, Aim.Y).Bounds;
-        var panelRect = new Rect(disp.X - b.X, disp.Y - b.Y, disp.Width, disp.Height);
+        var monitorRect = new Rect(disp.X - b.X, disp.Y - b.Y, disp.Width, disp.Height);
         // Half a pixel puts 1 px lines on the centre of the aim pixel rather than on its edge.
         double ax = Aim.X - b.X + 0.5, ay = Aim.Y - b.Y + 0.5;
-        var rows = new List<(string, Brush, bool)>();
+        var rows = new List<(string Text, Brush Ink, bool Bold)>();
 
         switch (Current)
         {
@@ -395,13 +393,13 @@ public sealed class MeasureOverlay : ScreenOverlay
                 break;
             case Tool.Guides:
                 var pen = new Pen(GuideInk, edge) { DashStyle = DashStyles.Dash };
-                if (GuideVertical) dc.DrawLine(pen, new Point(ax, panelRect.Top), new Point(ax, panelRect.Bottom));
-                else dc.DrawLine(pen, new Point(panelRect.Left, ay), new Point(panelRect.Right, ay));
+                if (GuideVertical) dc.DrawLine(pen, new Point(ax, monitorRect.Top), new Point(ax, monitorRect.Bottom));
+                else dc.DrawLine(pen, new Point(monitorRect.Left, ay), new Point(monitorRect.Right, ay));
                 break;
             default:
                 var line = new Pen(Thin, 1);
-                dc.DrawLine(line, new Point(panelRect.Left, ay), new Point(panelRect.Right, ay));
-                dc.DrawLine(line, new Point(ax, panelRect.Top), new Point(ax, panelRect.Bottom));
+                dc.DrawLine(line, new Point(monitorRect.Left, ay), new Point(monitorRect.Right, ay));
+                dc.DrawLine(line, new Point(ax, monitorRect.Top), new Point(ax, monitorRect.Bottom));
                 break;
         }
         if (Current == Tool.Distance && _points.Count == 1)
@@ -425,7 +423,7 @@ public sealed class MeasureOverlay : ScreenOverlay
 
         // panel: a row of tool names and its own gesture, over the hint underneath.
         var pad = 8 * scale;
-        var cells = Tools.Select(t => Art.Text($"{t.Item2}  {t.Item3}", 12.5 * scale, t.Item1 == Current ? Ink : Art.White, t.Item1 == Current)).ToList();
+        var cells = Tools.Select(t => Art.Text($"{t.Key}  {t.Label}", 12.5 * scale, t.Tool == Current ? Ink : Art.White, t.Tool == Current)).ToList();
         cells.Add(Art.Text(Scaled ? $"U  Units: scaled to {scale * 100:0}%" : "U  Units: real pixels", 12.5 * scale, Art.Soft, false));
         if (Current == Tool.Gaps) cells.Add(Art.Text($"[ ]  Tolerance {Tolerance}", 12.5 * scale, Art.Soft, false));
 
@@ -435,7 +433,7 @@ public sealed class MeasureOverlay : ScreenOverlay
         double w = cells.Sum(p => p.Width + 2 * pad) + pad;
         // The panel only moves down when the aim is within 60 px of it, scaled, on both axes. The
         // hint is then offset by the panel's height in the last call.
-        if (Aim.Y - b.Y < y + h + 60 * scale && Aim.X - b.X < x + w + 60 * scale) y = panelRect.Bottom - h - 70 * scale;
+        if (Aim.Y - b.Y < y + h + 60 * scale && Aim.X - b.X < x + w + 60 * scale) y = monitorRect.Bottom - h - 70 * scale;
 
         dc.DrawRoundedRectangle(Art.Plate, null, new Rect(x, y, w, h), 6 * scale, 6 * scale);
         double left = x + pad;
@@ -456,7 +454,7 @@ public sealed class MeasureOverlay : ScreenOverlay
                 Tool.Angle => _points.Count == 0 ? "Click the end of the first arm" : _points.Count == 1 ? "Click the corner of the angle" : "Click the end of the second arm",
                 _ => "Click to drop a " + (GuideVertical ? "vertical" : "horizontal") + " guide   ·   Tab switches direction (H and V too)",
             };
-        Art.Hint(dc, frame, Aim, hint + (_flash == "" ? "   ·   Click a value to copy it (Alt+click to reach what is under it)   ·   Del removes the last   ·   S saves a picture   ·   Esc leaves" : ""), y < panelRect.Top + 100 * scale ? h + 10 * scale : 0);
+        Art.Hint(dc, frame, Aim, hint + (_flash == "" ? "   ·   Click a value to copy it (Alt+click to reach what is under it)   ·   Del removes the last   ·   S saves a picture   ·   Esc leaves" : ""), y < monitorRect.Top + 100 * scale ? h + 10 * scale : 0);
     }
 
     void DrawItems(DrawingContext dc, Frame frame, bool saving)
@@ -534,9 +532,9 @@ public sealed class MeasureOverlay : ScreenOverlay
         Line(dc, frame, d.A, d.B, edge);
         Dot(dc, frame, d.A, edge); Dot(dc, frame, d.B, edge);
 
-        var mid = Mid(frame, d.A);
+        var start = Mid(frame, d.A);
         var end = Mid(frame, d.B);
-        var at = new Point((mid.X + end.X) / 2, (mid.Y + end.Y) / 2 - 16 * scale - (live ? 0 : 0));
+        var at = new Point((start.X + end.X) / 2, (start.Y + end.Y) / 2 - 16 * scale);
         Values(dc, frame, at, scale, Len("", len, scale), Len("↔ ", dx, scale), Len("↕ ", dy, scale), ("∠ " + Gauge.Degrees(deg), Gauge.Degrees(deg).TrimEnd('°')));
     }
 
@@ -546,11 +544,11 @@ public sealed class MeasureOverlay : ScreenOverlay
         var f = frame.Bounds;
         double scale = ScaleAt(r.X, r.Y);
         double edge = Math.Max(1, Math.Round(scale));
-        var panel = new Rect(r.X - f.X, r.Y - f.Y, r.Width, r.Height);
+        var box = new Rect(r.X - f.X, r.Y - f.Y, r.Width, r.Height);
 
-        dc.DrawRectangle(Tint, null, panel);
-        dc.DrawRectangle(null, new Pen(Halo, edge + 2), Rect.Inflate(panel, edge / 2, edge / 2));
-        dc.DrawRectangle(null, new Pen(Ink, edge), Rect.Inflate(panel, edge / 2, edge / 2));
+        dc.DrawRectangle(Tint, null, box);
+        dc.DrawRectangle(null, new Pen(Halo, edge + 2), Rect.Inflate(box, edge / 2, edge / 2));
+        dc.DrawRectangle(null, new Pen(Ink, edge), Rect.Inflate(box, edge / 2, edge / 2));
 
         if (active)
         {
@@ -562,8 +560,8 @@ public sealed class MeasureOverlay : ScreenOverlay
         var readout = Len("W ", r.Width, scale);
         // the W×H row sits above the box, or below it when there is no room, so neither
         // reading ever lands off screen on a box drawn near the top of the capture.
-        double at = panel.Top - 16 * scale < 0 ? panel.Top + 16 * scale : panel.Top - 16 * scale;
-        Values(dc, frame, new Point(panel.Left + panel.Width / 2, at), scale,
+        double at = box.Top - 16 * scale < 0 ? box.Top + 16 * scale : box.Top - 16 * scale;
+        Values(dc, frame, new Point(box.Left + box.Width / 2, at), scale,
             readout, Len("H ", r.Height, scale));
     }
 

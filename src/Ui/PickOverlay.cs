@@ -116,7 +116,7 @@ public sealed class PickOverlay : ScreenOverlay
         Rgb colour = Current;
         string area = Sample != 1 ? $"   ·   average of {Sample} × {Sample}" : "";
 
-        List<(string Text, Brush Ink, bool Mono)> title = new()
+        List<(string Text, Brush Ink, bool Bold)> title = new()
         {
             (Describe(colour), Art.White, true),
             ($"rgb({colour.R}, {colour.G}, {colour.B})   ·   {Aim.X}, {Aim.Y}{area}", Art.Soft, false)

@@ -28,7 +28,7 @@ public abstract class ScreenOverlay : Window
     protected ScreenOverlay(string title)
     {
         _picture = new Image { Stretch = Stretch.None, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
-        ((UIElement)_picture).SnapsToDevicePixels = true;
+        _picture.SnapsToDevicePixels = true;
         _surface = new Surface(this);
         _root = new Grid { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
         // The scale is reset in Place from the window's DPI, so content drawn in device pixels
@@ -105,7 +105,7 @@ public abstract class ScreenOverlay : Window
             Native.SWP_NOACTIVATE);
         // The inverse of the DPI scale cancels WPF's own scaling; at 150% the root is drawn at
         // 1/1.5 so one unit is one device pixel.
-        double scale = ((DpiScale)VisualTreeHelper.GetDpi(this)).DpiScaleX;
+        double scale = VisualTreeHelper.GetDpi(this).DpiScaleX;
         _unscale.ScaleX = _unscale.ScaleY = 1.0 / scale;
         _root.Width = b.Width;
         _root.Height = b.Height;
