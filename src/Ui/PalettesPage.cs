@@ -24,10 +24,10 @@ public sealed class PalettesPage : PageBase
 
     public PalettesPage()
     {
-        var palettes = Kit.Btn("New palette", New);
+        var newPalette = Kit.Btn("New palette", New);
         var import = Kit.Btn("Import", Import, ghost: true);
         var fromPicture = Kit.Btn("Palette from a picture", () => { var file = Kit.AskImage(); if (file != null) Dropped(file); }, ghost: true);
-        var side = Kit.Card(Kit.Stack(12, Kit.Stack(8, palettes, import, fromPicture), new Border { Height = 1, Background = Kit.Line }, _list));
+        var side = Kit.Card(Kit.Stack(12, Kit.Stack(8, newPalette, import, fromPicture), new Border { Height = 1, Background = Kit.Line }, _list));
         side.VerticalAlignment = VerticalAlignment.Top;
 
         _format.SetOptions(Exchange.TextFormats.Select((f, i) => (f.Label, (long)i)).Append(("PNG swatch sheet", Exchange.TextFormats.Length)));
@@ -36,7 +36,7 @@ public sealed class PalettesPage : PageBase
             if (_selected > 0) { var (name, _, exact) = Named.Nearest(App.Colour.Opaque); App.Data.AddColour(_selected, App.Colour.Opaque, exact ? name : ""); }
         });
         var editPalette = Kit.Btn("Rename", EditPalette, ghost: true);
-        var exportIt = Kit.Btn("Export", Export, ghost: true);
+        var export = Kit.Btn("Export", Export, ghost: true);
         var delete = Kit.Btn("Delete palette", DeletePalette, ghost: true);
 
         _detail = Kit.Stack(14,
@@ -44,7 +44,7 @@ public sealed class PalettesPage : PageBase
             _tiles,
             Kit.T("Click a colour to make it the current one. Drag a colour onto another to move it there.", 12, Kit.Faint, wrap: true),
             new Border { Height = 1, Background = Kit.Line },
-            Kit.Line2("Export as", _format, exportIt),
+            Kit.Line2("Export as", _format, export),
             _note);
         var body = new Grid();
         body.Children.Add(_detail);
@@ -101,15 +101,15 @@ public sealed class PalettesPage : PageBase
         if (all.Count == 0) _list.Children.Add(Kit.T("No palettes yet.", 12.5, Kit.Faint));
 
         // Null when there are no palettes, which shows the empty message and hides the detail.
-        var palette2 = all.FirstOrDefault(p => p.Id == _selected);
-        _detail.Visibility = palette2 == null ? Visibility.Collapsed : Visibility.Visible;
-        _empty.Visibility = palette2 == null ? Visibility.Visible : Visibility.Collapsed;
+        var shown = all.FirstOrDefault(p => p.Id == _selected);
+        _detail.Visibility = shown == null ? Visibility.Collapsed : Visibility.Visible;
+        _empty.Visibility = shown == null ? Visibility.Visible : Visibility.Collapsed;
 
         _tiles.Children.Clear();
-        if (palette2 == null) return;
-        var colours = App.Data.Colours(palette2.Id);
-        _name.Text = palette2.Name == "" ? "(no name)" : palette2.Name;
-        _sub.Text = (palette2.Project != "" ? palette2.Project + "   ·   " : "") + (colours.Count == 1 ? "1 colour" : $"{colours.Count} colours");
+        if (shown == null) return;
+        var colours = App.Data.Colours(shown.Id);
+        _name.Text = shown.Name == "" ? "(no name)" : shown.Name;
+        _sub.Text = (shown.Project != "" ? shown.Project + "   ·   " : "") + (colours.Count == 1 ? "1 colour" : $"{colours.Count} colours");
         foreach (var swatch in colours) _tiles.Children.Add(Tile(swatch));
         if (colours.Count == 0) _tiles.Children.Add(Kit.T("No colours in this palette yet. Pick one, then use \"Add the current colour\".", 12.5, Kit.Faint, wrap: true));
     }

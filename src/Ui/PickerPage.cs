@@ -99,9 +99,9 @@ public sealed class PickerPage: PageBase
 		values.ColumnDefinitions.Add(new() { Width = new(150) });
 		// Each row is keyed by the format key; CopyFormat holds one of these keys, or "custom".
 		foreach(var format in Formats.All)
-			AddRow(format.Key, format.Label, format.Note, ref values);
+			AddRow(format.Key, format.Label, format.Note, values);
 
-		AddRow("custom", "Custom", "Your own format, written below.", ref values);
+		AddRow("custom", "Custom", "Your own format, written below.", values);
 		_custom.Text = App.Cfg.CustomFormat;
 		_custom.FontFamily = Kit.Mono;
 		_custom.TextChanged += (_, _) =>
@@ -222,7 +222,7 @@ public sealed class PickerPage: PageBase
 		// Cleared first, so a data change during the rebuild marks it stale again.
 		_stale = false;
 
-		var list = App.Data.History(200);
+		var list = App.Data.History(Db.HistoryLimit);
 		_history.Children.Clear();
 		foreach(var colour in list)
 			_history.Children.Add(Kit.Chip(colour, 28, () =>
@@ -233,11 +233,10 @@ public sealed class PickerPage: PageBase
 				Toast.Show(colour, text, "Copied");
 			}));
 
-		// The 200 here must match the limit passed to History above.
 		_historyNote.Text = list.Count is 0
 			? "Nothing picked yet. Press " + Hotkeys.Text(App.Cfg.PickKey.Mods, App.Cfg.PickKey.Key) +
 				" anywhere to pick a colour."
-			: $"The last {list.Count} of up to 200, newest first. Click one to copy it.";
+			: $"The last {list.Count} of up to {Db.HistoryLimit}, newest first. Click one to copy it.";
 	}
 
 	public void LoadImage(string file)
@@ -282,7 +281,7 @@ public sealed class PickerPage: PageBase
 	/// Adds one grid row of label, formatted value, copy button and shortcut choice; the text and
 	/// choice are kept in _rows so Render can update them.
 	/// </summary>
-	void AddRow(string key, string label, string note, ref Grid values)
+	void AddRow(string key, string label, string note, Grid values)
 	{
 		var row = values.RowDefinitions.Count;
 		values.RowDefinitions.Add(new() { Height = GridLength.Auto });

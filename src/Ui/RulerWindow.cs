@@ -37,11 +37,6 @@ public sealed class RulerWindow : Window
     /// <summary>Where the cursor is across the ruler, in pixels, or negative for the readout on its own. Kept on the window because the face draws it and the mouse is captured by the window, not by a child that could move it.</summary>
     public int Mark { get; private set; } = -1;
 
-    /// <summary>
-    /// SetWindowPos flag so moving or resizing the ruler does not take focus from another window.
-    /// </summary>
-    private const int SwpNoActivate = 0x0010;
-
     public RulerWindow(int length, bool vertical, bool scaled)
     {
         WindowStyle = WindowStyle.None; AllowsTransparency = true; Background = Brushes.Transparent;
@@ -139,7 +134,8 @@ public sealed class RulerWindow : Window
         Bounds = r;
         // Before the handle exists only Bounds is stored.
         nint h = new WindowInteropHelper(this).Handle; if (h == 0) return;
-        Native.SetWindowPos(h, Native.HWND_TOPMOST, r.X, r.Y, r.Width, r.Height, SwpNoActivate);
+        // SWP_NOACTIVATE, so moving or resizing the ruler does not take focus from another window.
+        Native.SetWindowPos(h, Native.HWND_TOPMOST, r.X, r.Y, r.Width, r.Height, Native.SWP_NOACTIVATE);
         // The DPI of the monitor the window is on; the face is scaled by its inverse so 1 unit is
         // 1 device pixel, e.g. 1/1.5 at 150%.
         double dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
@@ -191,15 +187,15 @@ public sealed class RulerWindow : Window
     /// <summary>Draws the ruler from the stored pixel bounds; every length, offset and mark is in pixels.</summary>
     private sealed class Face : FrameworkElement
     {
-        private RulerWindow wp;
-        public Face(RulerWindow o)
+        private readonly RulerWindow _ruler;
+        public Face(RulerWindow ruler)
         {
-            wp = o;
+            _ruler = ruler;
         }
         protected override void OnRender(DrawingContext dc)
         {
-            double s = wp.Scale, w = wp.Bounds.Width, h = wp.Bounds.Height;
-            int len = wp.Length; double thick = wp.Vertical ? wp.Bounds.Width : wp.Bounds.Height;
+            double s = _ruler.Scale, w = _ruler.Bounds.Width, h = _ruler.Bounds.Height;
+            int len = _ruler.Length; double thick = _ruler.Vertical ? _ruler.Bounds.Width : _ruler.Bounds.Height;
             var panel = new SolidColorBrush(Kit.Panel.Color) { Opacity = 0.8 };
             var fg = new SolidColorBrush(Kit.Fg.Color);
             var dim = new SolidColorBrush(Kit.Dim.Color);
@@ -209,28 +205,28 @@ public sealed class RulerWindow : Window
 
             // In scaled units a tick is every s device pixels, so at 1.5 the 100 label sits at
             // pixel 150; Floor plus .5 keeps each hairline on a pixel centre.
-            double per = wp.Scaled ? s : 1;    // pixels per tick
+            double per = _ruler.Scaled ? s : 1;    // pixels per tick
             int step = 2;
             Pen major = new(fg, 1), minor = new(dim, 1);
 
             // Ticks every 2 units; every 10th is longer and drawn with the foreground pen, every
             // 50th longer again and labelled, except 0.
-            for (int i = 0; i * per < len; i += step) { double off = Math.Floor(i * per) + .5; double tick = i % 50 == 0 ? thick * .42 : i % 10 == 0 ? thick * .28 : thick * .14; if (wp.Vertical) dc.DrawLine(i % 10 == 0 ? major : minor, new Point(0, off), new Point(tick, off)); else dc.DrawLine(i % 10 == 0 ? major : minor, new Point(off, 0), new Point(off, tick)); if (i % 50 == 0 && i > 0) { var lb = Art.Text(i.ToString(), 10.5 * s, fg, false); if (wp.Vertical) dc.DrawText(lb, new Point(thick * .46, off - lb.Height / 2)); else dc.DrawText(lb, new Point(off - lb.Width / 2, thick * .44)); } }
+            for (int i = 0; i * per < len; i += step) { double off = Math.Floor(i * per) + .5; double tick = i % 50 == 0 ? thick * .42 : i % 10 == 0 ? thick * .28 : thick * .14; if (_ruler.Vertical) dc.DrawLine(i % 10 == 0 ? major : minor, new Point(0, off), new Point(tick, off)); else dc.DrawLine(i % 10 == 0 ? major : minor, new Point(off, 0), new Point(off, tick)); if (i % 50 == 0 && i > 0) { var lb = Art.Text(i.ToString(), 10.5 * s, fg, false); if (_ruler.Vertical) dc.DrawText(lb, new Point(thick * .46, off - lb.Height / 2)); else dc.DrawText(lb, new Point(off - lb.Width / 2, thick * .44)); } }
 
-            string total = Gauge.Text(len, s, wp.Scaled);
+            string total = Gauge.Text(len, s, _ruler.Scaled);
             // The mark line grows with the scale but is never thinner than 1 pixel; the readout
             // then reads "mark of total".
-            if (wp.Mark >= 0) { var live = new Pen(new SolidColorBrush(Kit.Accent.Color), Math.Max(1, Math.Round(s))); double m0 = wp.Mark + .5; if (wp.Vertical) dc.DrawLine(live, new Point(0, m0), new Point(w, m0)); else dc.DrawLine(live, new Point(m0, 0), new Point(m0, h)); total = Gauge.Text(wp.Mark, s, wp.Scaled) + "   of   " + total; }
+            if (_ruler.Mark >= 0) { var live = new Pen(new SolidColorBrush(Kit.Accent.Color), Math.Max(1, Math.Round(s))); double m0 = _ruler.Mark + .5; if (_ruler.Vertical) dc.DrawLine(live, new Point(0, m0), new Point(w, m0)); else dc.DrawLine(live, new Point(m0, 0), new Point(m0, h)); total = Gauge.Text(_ruler.Mark, s, _ruler.Scaled) + "   of   " + total; }
             var txt = Art.Text(total, 11 * s, fg, true);
             // Vertical text is turned 90 degrees about the origin, so x runs down the ruler and y
             // is negative across it.
-            if (wp.Vertical) { dc.PushTransform(new RotateTransform(90, 0, 0)); dc.DrawText(txt, new Point(8 * s + 30 * s, -w + 3 * s)); dc.Pop(); }
+            if (_ruler.Vertical) { dc.PushTransform(new RotateTransform(90, 0, 0)); dc.DrawText(txt, new Point(8 * s + 30 * s, -w + 3 * s)); dc.Pop(); }
             else dc.DrawText(txt, new Point(8 * s, h - txt.Height - 3 * s));
 
             var grip = new Pen(dim, Math.Max(1, Math.Round(s)));
             // Three grip lines 3 scaled units apart near the far end, inside the Grip zone that
             // starts a resize.
-            for (int i = 0; i < 3; i++) { double t = len - (4 + i * 3) * s; if (wp.Vertical) dc.DrawLine(grip, new Point(w * .55, t), new Point(w - 6 * s, t)); else dc.DrawLine(grip, new Point(t, h * .55), new Point(t, h - 6 * s)); }
+            for (int i = 0; i < 3; i++) { double t = len - (4 + i * 3) * s; if (_ruler.Vertical) dc.DrawLine(grip, new Point(w * .55, t), new Point(w - 6 * s, t)); else dc.DrawLine(grip, new Point(t, h * .55), new Point(t, h - 6 * s)); }
         }
     }
 }

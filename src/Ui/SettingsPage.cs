@@ -155,9 +155,8 @@ public sealed class HotkeyBox : Button
             if (key == Key.Back) { _key.Mods = 0; _key.Key = 0; Stop(true); return; }
 
             var mods = Hotkeys.Mods(Keyboard.Modifiers);
-            // WPF's Keyboard.Modifiers leaves Win out, so it is checked directly and added as flag
-            // 8.
-            if (Keyboard.IsKeyDown(Key.LWin) || Keyboard.IsKeyDown(Key.RWin)) mods |= 8;
+            // WPF's Keyboard.Modifiers leaves Win out, so it is checked directly and added.
+            if (Keyboard.IsKeyDown(Key.LWin) || Keyboard.IsKeyDown(Key.RWin)) mods |= Native.Win;
             // A key with no modifier is ignored, and listening goes on.
             if (mods == 0) return;
 

@@ -37,8 +37,8 @@ public sealed class ToolsPage : PageBase
         _text.TextChanged += (_, _) => RenderContrast();
         _back.TextChanged += (_, _) => RenderContrast();
 
-        var useCurrent = Link("Use the current colour", () => _text.Text = App.Colour.Opaque.Hex(true, true), 12.5);
-        var useCurrent2 = Link("Use the current colour", () => _back.Text = App.Colour.Opaque.Hex(true, true), 12.5);
+        var useCurrentText = Link("Use the current colour", () => _text.Text = App.Colour.Opaque.Hex(true, true), 12.5);
+        var useCurrentBack = Link("Use the current colour", () => _back.Text = App.Colour.Opaque.Hex(true, true), 12.5);
         // The tuple swap changes both boxes, so RenderContrast runs twice, once after each change.
         // The first run sees both boxes holding the same colour.
         var swap = Btn("Swap", () => (_text.Text, _back.Text) = (_back.Text, _text.Text), filled: true);
@@ -54,7 +54,7 @@ public sealed class ToolsPage : PageBase
                 T("Click any colour to copy it. Right-click to make it the current colour.", 12, Faint))),
             Titled("Matching colours", _matching),
             Titled("Contrast checker", Stack(12,
-                Line2(Stack(4, Field("Text colour", _text), useCurrent), Stack(4, Field("Background colour", _back), useCurrent2), swap),
+                Line2(Stack(4, Field("Text colour", _text), useCurrentText), Stack(4, Field("Background colour", _back), useCurrentBack), swap),
                 _contrastNote,
                 Row(18, new double[] { 1, 2 },
                     Stack(6, T("Contrast ratio", 12, Dim), _ratio, _badges),
@@ -143,15 +143,14 @@ public sealed class ToolsPage : PageBase
         _suggest.Children.Clear();
         // Only levels the pair fails get a line, so a pair that passes AAA normal shows no
         // suggestions. AAA large is not listed because its 4.5:1 need is the same as AA normal.
-        foreach (var (level, need, passes) in new[] { ("AA for large text (3:1)", 3.0, c.PassAaLarge),
-                                                      ("AA for normal text (4.5:1)", 4.5, c.PassAaNormal),
-                                                      ("AAA for normal text (7:1)", 7.0, c.PassAaaNormal) })
+        foreach (var (level, need, passes) in new[] { ("AA for large text (3:1)", Contrast.AaLarge, c.PassAaLarge),
+                                                      ("AA for normal text (4.5:1)", Contrast.AaNormal, c.PassAaNormal),
+                                                      ("AAA for normal text (7:1)", Contrast.AaaNormal, c.PassAaaNormal) })
         {
             if (passes) continue;
             // Only the text colour is moved; the background stays fixed, so a null result means no
             // shade of this text colour reaches the target on this background.
-            var fix = ColourTools.NearestPassing(t, b, need);
-            if (fix is { } shade)
+            if (ColourTools.NearestPassing(t, b, need) is { } shade)
             {
                 // The chip and the link both write the shade into the text box, and that change
                 // re-runs this method through TextChanged, so the suggestion list rebuilds itself

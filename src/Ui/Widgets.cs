@@ -25,11 +25,11 @@ public sealed class Picker : Border {
         Background = Kit.Panel; BorderBrush = Kit.Line; BorderThickness = new Thickness(1); CornerRadius = new CornerRadius(6);
         Padding = new Thickness(10, 6, 8, 6); Cursor = Cursors.Hand;
         var chevron = new TextBlock { Text = "\uE70D", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 10, Foreground = Kit.Dim, VerticalAlignment = VerticalAlignment.Center };
-        var stack = new DockPanel();
+        var dock = new DockPanel();
         DockPanel.SetDock(chevron, Dock.Right);
-        stack.Children.Add(chevron);
-        stack.Children.Add(_text);
-        Child = stack;
+        dock.Children.Add(chevron);
+        dock.Children.Add(_text);
+        Child = dock;
 
         _popup.PlacementTarget = this;
         _popup.Child = new Border {
@@ -115,9 +115,8 @@ public sealed class Table : Grid {
             // ignored.
             for (var c = 0; c < _cols.Length && c < rows[r].Length; c++) {
                 var text = rows[r][c];
-                var size = 12.5;
                 var brush = color?.Invoke(r, c) ?? (c == 0 ? Kit.Fg : Kit.Dim);
-                var t = Kit.T(text, size, brush, wrap: wrap);
+                var t = Kit.T(text, 12.5, brush, wrap: wrap);
                 // With a click handler the text ignores hit testing so the hover and click land on
                 // the row border underneath.
                 t.IsHitTestVisible = click is null;
