@@ -51,8 +51,8 @@ public sealed class LicencePage : PageBase
             Kit.Titled("This copy", Kit.Stack(8, _label, _locked)),
             Kit.Titled("Licence key", Kit.Stack(12,
                 Kit.Field("Key", _key, "The key comes with your purchase."),
-                Kit.Line2(activate))),
-            _updateSection = Kit.Titled("Update", Kit.Stack(12, _update, Kit.Line2(install))),
+                Kit.Flow(activate))),
+            _updateSection = Kit.Titled("Update", Kit.Stack(12, _update, Kit.Flow(install))),
             _note);
     }
 

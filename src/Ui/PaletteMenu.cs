@@ -96,7 +96,7 @@ public sealed class Prompt: Window
 		var cancel = Kit.Btn("Cancel", () => DialogResult = false, true);
 		cancel.IsCancel = true;
 
-		stack.Children.Add(Kit.Line2(ok, cancel));
+		stack.Children.Add(Kit.Flow(ok, cancel));
 		Content = stack;
 
 		// Focus has to wait until Loaded because the boxes cannot take focus before the window is

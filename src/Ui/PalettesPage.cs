@@ -44,7 +44,7 @@ public sealed class PalettesPage : PageBase
             _tiles,
             Kit.T("Click a colour to make it the current one. Drag a colour onto another to move it there.", 12, Kit.Faint, wrap: true),
             new Border { Height = 1, Background = Kit.Line },
-            Kit.Line2("Export as", _format, export),
+            Kit.Flow("Export as", _format, export),
             _note);
         var body = new Grid();
         body.Children.Add(_detail);
@@ -125,7 +125,7 @@ public sealed class PalettesPage : PageBase
         var edit = Kit.Link("Edit", () => EditColour(c), 11.5);
         var copy = Kit.Link("Copy", () => { string text = Do.Describe(c.Colour); Kit.Copy(text); Toast.Show(c.Colour, text, "Copied"); }, 11.5);
         var remove = Kit.Link("Remove", () => App.Data.DeleteColour(c.Id), 11.5);
-        var actions = Kit.Line2(copy, edit, remove);
+        var actions = Kit.Flow(copy, edit, remove);
         actions.Margin = new(0, 4, 0, 0);
 
         var tile = new Border

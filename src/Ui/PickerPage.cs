@@ -90,7 +90,7 @@ public sealed class PickerPage: PageBase
 			Kit.Field("Type or paste a colour to convert it", _input, "HEX, rgb(), hsl(), hsv(), cmyk(), three " +
 				"numbers, or a CSS colour name. Press Enter to add it to the history."),
 			_inputNote,
-			Kit.Line2(pick, save, Kit.T("", 12, Kit.Faint))));
+			Kit.Flow(pick, save, Kit.T("", 12, Kit.Faint))));
 
 		var values = new Grid();
 		values.ColumnDefinitions.Add(new() { Width = new(190) });

@@ -61,7 +61,7 @@ public sealed class RulerPage : PageBase
         Content = Kit.Stack(14,
             Kit.Titled("Measure the screen", Kit.Stack(12,
                 _shortcut,
-                Kit.Line2(start),
+                Kit.Flow(start),
                 keys)),
             Kit.Titled("Units", Kit.Stack(10,
                 _units,
@@ -70,7 +70,7 @@ public sealed class RulerPage : PageBase
                 _tolerance,
                 Kit.T("How far a colour may drift, out of 255 in any channel, before smart gaps calls it an edge. 0 stops at the first pixel that is not exactly the same colour. A higher number rides over gradients, photo noise and the soft pixels of anti-aliased edges. [ and ] change it while measuring.", 12.0, Kit.Faint))),
             Kit.Titled("Floating ruler", Kit.Stack(10,
-                Kit.Line2(_floating),
+                Kit.Flow(_floating),
                 Kit.T("A see-through ruler that stays on top of other windows. Drag it to move it and drag its far end to change its length; the arrow keys move it one pixel at a time (with Shift they change its length); R or a double-click turns it between level and upright; Esc closes it.", 12.0, Kit.Faint))),
             Kit.Titled("This PC's displays", Kit.Stack(12, _displays, _state)));
     }

@@ -46,7 +46,7 @@ public sealed class SettingsPage : PageBase
         Content = Kit.Stack(14,
             Kit.Titled("Appearance", _themes),
             Kit.Titled("Shortcuts", Kit.Stack(12,
-                Kit.Line2(Kit.Field("Pick a colour", _pick), Kit.Field("Measure the screen", _measure)),
+                Kit.Flow(Kit.Field("Pick a colour", _pick), Kit.Field("Measure the screen", _measure)),
                 Kit.T("Click a shortcut, then press the new combination: at least one of Ctrl, Alt, Shift or Win, plus a key. Esc leaves it as it is; Backspace switches it off.", 12.0, Kit.Faint),
                 _keysNote)),
             Kit.Titled("Picking", Kit.Stack(12,

@@ -54,7 +54,7 @@ public sealed class ToolsPage : PageBase
                 T("Click any colour to copy it. Right-click to make it the current colour.", 12, Faint))),
             Titled("Matching colours", _matching),
             Titled("Contrast checker", Stack(12,
-                Line2(Stack(4, Field("Text colour", _text), useCurrentText), Stack(4, Field("Background colour", _back), useCurrentBack), swap),
+                Flow(Stack(4, Field("Text colour", _text), useCurrentText), Stack(4, Field("Background colour", _back), useCurrentBack), swap),
                 _contrastNote,
                 Row(18, new double[] { 1, 2 },
                     Stack(6, T("Contrast ratio", 12, Dim), _ratio, _badges),
@@ -62,7 +62,7 @@ public sealed class ToolsPage : PageBase
                 _suggest,
                 T("Checked against the WCAG 2 contrast formula. AA needs 4.5:1 for normal text and 3:1 for large text; AAA needs 7:1 and 4.5:1.", 12, Faint, italic: true))),
             Titled("Colour-blindness preview (a simulation)", Stack(12,
-                Line2("Show", _visionOf),
+                Flow("Show", _visionOf),
                 _vision,
                 T("This is a simulation of the common kinds of colour vision deficiency, worked out with a published model. It shows roughly which colours become hard to tell apart; it is not what any one person sees.", 12, Faint, italic: true))));
 
@@ -159,7 +159,7 @@ public sealed class ToolsPage : PageBase
                 chip.Margin = new Thickness(0);
                 var link = Link(shade.Hex(true, true) + "  (" + ColourTools.ContrastOf(shade, b).Text + ")", () => _text.Text = shade.Hex(true, true), 12.5);
                 link.FontFamily = Kit.Mono;
-                var line = Line2("To pass " + level + ", the nearest shade of the text colour is", chip, link);
+                var line = Flow("To pass " + level + ", the nearest shade of the text colour is", chip, link);
                 line.Margin = new Thickness(0, 0, 0, 6);
                 _suggest.Children.Add(line);
             }
